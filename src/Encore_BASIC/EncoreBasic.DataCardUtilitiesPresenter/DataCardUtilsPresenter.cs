@@ -252,8 +252,8 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                     _dataCardUtilsView.MediaControllerProcessing = false;
                     _dataCardUtilsView.DownloadFinished = true;
 
-                    string mcsMessage = _resourceManager.GetString("DownloadMCS_" + deviceUploadStatus.MCStatus.ToString());
-                    string scusMessage = _resourceManager.GetString("DownloadSCUS_" + deviceUploadStatus.UploadStatus.ToString());
+                    string mcsMessage = _resourceManager.GetString("DownloadMCS_" + deviceUploadStatus.MCStatus.ToString()) ?? string.Empty;
+                    string scusMessage = _resourceManager.GetString("DownloadSCUS_" + deviceUploadStatus.UploadStatus.ToString()) ?? string.Empty;
 
                     // Set the display text for certain cases.
                     if (deviceUploadStatus.MCStatus == MediaControllerStatus.MultipleDevices || deviceUploadStatus.MCStatus == MediaControllerStatus.VirtualCard
@@ -541,6 +541,12 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                 case DataCardUtilTabs.WriteMessages:
                     {
                         UpdateWriteMessagesTab();
+                    }
+                    break;
+
+                case DataCardUtilTabs.AssignCard:
+                    {
+                        UpdateAssignTab();
                     }
                     break;
 
@@ -956,7 +962,7 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                         _dataCardUtilsView.ShowWarningMessage(Properties.Resources.DataCardUtils_MediaWriteProtectedHeader, Properties.Resources.DataCardUtils_UnableToEraseWriteProteced);
                     }
 
-                    if (mcStatus != MediaControllerStatus.Success && mcStatus != MediaControllerStatus.MediaProtectedError)
+                    else if (mcStatus != MediaControllerStatus.Success && mcStatus != MediaControllerStatus.MediaProtectedError)
                     {
                         _dataCardUtilsView.CurrentCursor = tempCursor;
                         _dataCardUtilsView.ShowErrorMessage(Properties.Resources.DataCardUtils_UnknownErrorHeader, Properties.Resources.DataCardUtils_EraseUnknownErrorMessage);
@@ -1549,7 +1555,7 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                         }
 
                         // Check if the media is local.
-                        AutoDetectPatient(DeviceDescription, patientsList);
+                        AutoDetectPatient(_dataCardPatientInfo.CardPatientDeviceDescription, patientsList);
                     }
                     else
                     {
