@@ -244,7 +244,7 @@ namespace Encore.MediaController
 
             // Smart messaging devices read the newer format.
             string file = featureInfo.SmartMessaging ? "MESSAGES.BIN" : "MESSAGES.DAT";
-            File.WriteAllLines(Path.Combine(CardPath(md), file), messageSet.Messages ?? new List<string>());
+            File.WriteAllLines(Path.Combine(CardPath(md), file), messageSet.Messages ?? new string[0]);
 
             if (!doNotDelete)
             {

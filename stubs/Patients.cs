@@ -174,6 +174,6 @@ namespace Encore.PatientDeviceMessage.Contract
     {
         public Guid PatientGuid;
         public MessageInteraction MessageInteraction;
-        public List<string> Messages;
+        public string[] Messages;
     }
 }
