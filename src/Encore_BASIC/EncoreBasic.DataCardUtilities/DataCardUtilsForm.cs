@@ -336,6 +336,7 @@ namespace Obtedex.EncoreBasic.DataCardUtilities
         {
             _presenter.UpdateReadersList();
             EnableView(true);
+            EnableExitButton(true);
         }
 
         public void RefreshPatientDetail()
