@@ -21,10 +21,7 @@ namespace Obtedex.EncoreBasic.Infrastructure.Utilities
     {
         public DisplayPatientEventArgs(Guid patientGuid)
         {
-            PatientGUID = patientGuid;
         }
-
-        public Guid PatientGUID { get; private set; }
     }
 
     /// <summary>
