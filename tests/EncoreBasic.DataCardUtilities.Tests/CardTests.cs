@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Encore.MediaController;
 using Encore.MediaController.Common;
+using EncoreLite.BL;
 using Obtedex.EncoreBasic.DataCardUtilitiesViewInterface;
 using Obtedex.EncoreBasic.Infrastructure.Utilities;
 using Xunit;
@@ -41,6 +44,34 @@ namespace Obtedex.EncoreBasic.DataCardUtilities.Tests
 
                 Assert.Equal(" Unsupported device. Unable to determine device type, download canceled.X9", view.Info.CardPatientDeviceDescription);
                 Assert.True(view.Info.CardBelongsToMultipleLocalPatient);
+                Assert.True(view.Info.CardBelongsToCurrentPatient);
+            }
+        }
+
+        [Fact]
+        public void PreviewOfTheNextCardDropsTheWarningsOfTheLast()
+        {
+            using (var data = new TestData())
+            {
+                data.Store.Patients[0].DeviceSN = string.Empty;
+                data.Store.Patients[1].DeviceSN = "ZZ9";
+                data.Store.Patients.Add(new Patient { PatientGuid = Guid.NewGuid(), PatientID = "P-003", Name = "Cy Wu", DeviceSN = "ZZ9", DeviceModel = "DS500" });
+                data.Store.Save();
+                data.Card(0, "ZZ9", transport: MCTransportTypes.CompactFlash);
+                var view = new RecordingView();
+                var presenter = TestData.Open(view, DataCardUtilTabs.PreviewCard, TestData.Ann);
+                Assert.True(view.Info.CardBelongsToMultipleLocalPatient && view.Info.isSmartCard && view.Info.NoDSNFoundForCurrentPatient);
+
+                File.WriteAllText(Path.Combine(data.Card(0, null), "OBTEDEX.ID"), "Class=OxyUnit\n");
+                presenter.UpdateReadersList();
+                Assert.True(view.Info.NoDSNFoundOnCard);
+                Assert.False(view.Info.CardBelongsToMultipleLocalPatient || view.Info.isSmartCard);
+
+                data.Store.Patients[0].DeviceSN = "AB123";
+                data.Store.Save();
+                data.Card(0);
+                presenter.UpdateReadersList();
+                Assert.False(view.Info.NoDSNFoundOnCard || view.Info.NoDSNFoundForCurrentPatient);
                 Assert.True(view.Info.CardBelongsToCurrentPatient);
             }
         }
@@ -173,6 +204,21 @@ namespace Obtedex.EncoreBasic.DataCardUtilities.Tests
                 Assert.True(view.Called("ShowErrorMessage Unable to initialize SD card because the media is write-protected."));
                 Assert.False(File.Exists(Path.Combine(card, "OBTEDEX.ID")));
                 Assert.False(view.Called("SetFinishTab"));
+            }
+        }
+
+        [Fact]
+        public void InitializeWithNoListedCardSelectedGivesTheDialogBack()
+        {
+            using (var data = new TestData())
+            {
+                data.Card(3, null);
+                var view = new RecordingView { SelectedMediaID = 4 };
+                var presenter = TestData.Open(view, DataCardUtilTabs.Initialize, TestData.Ann);
+                presenter.InitializeMedia();
+
+                Assert.Equal("EnableExitButton True", view.Calls.Last(c => c.StartsWith("EnableExitButton")));
+                Assert.Null(view.CurrentCursor);
             }
         }
     }

@@ -70,6 +70,25 @@ namespace Obtedex.EncoreBasic.DataCardUtilities.Tests
         }
 
         [Fact]
+        public void NothingToWriteFailsAndGivesThePageBack()
+        {
+            using (var data = new TestData())
+            {
+                data.Card(0, "CD456");
+                var view = new RecordingView();
+                var presenter = TestData.Open(view, DataCardUtilTabs.WritePrescription, TestData.Bob);
+                presenter.WritePrescription();
+                Assert.StartsWith("Failure updating prescription.", view.WritePrescriptionInfo);
+                Assert.Equal("EnableView True", view.Calls.Last(c => c.StartsWith("EnableView")));
+
+                view.Calls.Clear();
+                presenter.WriteMessages();
+                Assert.StartsWith("Failure updating prescription.", view.WriteMessagesInfo);
+                Assert.Equal("EnableView True", view.Calls.Last(c => c.StartsWith("EnableView")));
+            }
+        }
+
+        [Fact]
         public void WriteMessagesToTheSDCard()
         {
             using (var data = new TestData())

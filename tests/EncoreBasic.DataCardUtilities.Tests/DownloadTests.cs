@@ -28,11 +28,11 @@ namespace Obtedex.EncoreBasic.DataCardUtilities.Tests
             return card;
         }
 
-        // Downloads for Ann as the dialog does, and waits for the worker's last update of the tab.
-        private static void Download(RecordingView view)
+        // Downloads as the dialog does, for Ann unless told, and waits for the worker's last update of the tab.
+        private static void Download(RecordingView view, DownloadAction action = DownloadAction.Download, Guid? patient = null)
         {
-            view.DownloadAction = DownloadAction.Download;
-            var presenter = TestData.Open(view, DataCardUtilTabs.Download, TestData.Ann);
+            view.DownloadAction = action;
+            var presenter = TestData.Open(view, DataCardUtilTabs.Download, patient ?? TestData.Ann);
             MediaController.Factory().ReaderProgress += presenter.UpdateReaderProgress;
             lock (view.Calls)
             {
@@ -72,6 +72,20 @@ namespace Obtedex.EncoreBasic.DataCardUtilities.Tests
 
                 Assert.False(File.Exists(Path.Combine(card, "THERAPY.CSV")));
                 Assert.Contains("PatientInformation=" + TestData.Ann, File.ReadAllText(Path.Combine(card, "OBTEDEX.ID")));
+            }
+        }
+
+        [Fact]
+        public void DownloadForTheCardsPatientWithNoCurrentPatient()
+        {
+            using (var data = new TestData())
+            {
+                Card(data, Therapy);
+                var view = new RecordingView();
+                Download(view, DownloadAction.CurrentPatient, Guid.Empty);
+
+                Assert.StartsWith("Device data downloaded successfully.", view.InfoText);
+                Assert.Equal(TestData.Ann, EncoreStore.Load().Downloads.Single().PatientGuid);
             }
         }
 

@@ -631,6 +631,7 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
             }
             catch (Exception exception)
             {
+                _dataCardUtilsView.EnableView(true);
                 _dataCardUtilsView.EnableExitButton(true);
 
                 _dataCardUtilsView.WritePrescriptionInfo = Properties.Resources.Prescription_CompleteFailure;
@@ -702,6 +703,7 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
             }
             catch (Exception exception)
             {
+                _dataCardUtilsView.EnableView(true);
                 _dataCardUtilsView.EnableExitButton(true);
 
                 _dataCardUtilsView.WriteMessagesInfo = Properties.Resources.Prescription_CompleteFailure;
@@ -923,7 +925,7 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                     _dataCardPatientInfo.CardPatientDeviceSerial = deviceSerialNumString;
 
                     // Determine if the card content belongs to the selected patient.
-                    _dataCardPatientInfo.CurrentPatientName = patientsList.Patients[_dataCardUtilsView.PatientGUID].Name;
+                    _dataCardPatientInfo.CurrentPatientName = patientsList.Patients.ContainsKey(_dataCardUtilsView.PatientGUID) ? patientsList.Patients[_dataCardUtilsView.PatientGUID].Name : string.Empty;
                     _dataCardPatientInfo.CurrentPatientDeviceSerial = currentPatientDeviceSerialNumberString;
 
                     ParsingExecuteWorkEventArgs param = new ParsingExecuteWorkEventArgs(cardPatientGuid, _obtedexMedia[0], _dataCardPatientInfo);
@@ -1155,6 +1157,12 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                         _dataCardUtilsView.EnableExitButton(true);
                         UpdateInitializeTab();
                     }
+                }
+                else
+                {
+                    _dataCardUtilsView.CurrentCursor = tempCursor;
+                    _dataCardUtilsView.EnableExitButton(true);
+                    UpdateInitializeTab();
                 }
             }
             catch (Exception exception)
@@ -1534,6 +1542,10 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                     _dataCardPatientInfo.CardPatientDeviceDescription = string.Empty;
                     _dataCardPatientInfo.CardBelongsToLocalPatient = false;
                     _dataCardPatientInfo.CardBelongsToCurrentPatient = false;
+                    _dataCardPatientInfo.CardBelongsToMultipleLocalPatient = false;
+                    _dataCardPatientInfo.isSmartCard = false;
+                    _dataCardPatientInfo.NoDSNFoundOnCard = false;
+                    _dataCardPatientInfo.NoDSNFoundForCurrentPatient = false;
 
                     // identify if smart card
                     if (_obtedexMedia[0].TransportMedia == MCTransportTypes.CompactFlash)
