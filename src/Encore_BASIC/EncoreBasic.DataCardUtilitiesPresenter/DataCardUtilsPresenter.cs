@@ -68,7 +68,7 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                 throw new ArgumentNullException("e", "The 'ReaderProgressEventArgs' argument cannot be null.");
             }
 
-            _dataCardUtilsView.DownloadInfoText = Properties.Resources.Download_ProgressMessage + ((int)(((float)e.Progress / (float)e.FinalTotal) * 100)).ToString() + "%"; ;
+            _dataCardUtilsView.DownloadInfoText = Properties.Resources.Download_ProgressMessage + ((int)(((float)e.Progress / e.FinalTotal) * 100)).ToString() + "%";
             _dataCardUtilsView.DownloadInfoForeColor = Infrastructure.Utilities.EncoreBasicColor.SuccessForeColor;
             _dataCardUtilsView.DownloadInfoBackColor = Infrastructure.Utilities.EncoreBasicColor.SuccessBackColor;                
         }
@@ -857,7 +857,7 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                     //
 
                     // Read settings off the card.
-                    List<Setting> settings = null; ;
+                    List<Setting> settings = null;
                     MediaControllerUtilities.ReadSettings(_selectedInitializedMedia, ref settings);
 
                     // Get the byte array values
