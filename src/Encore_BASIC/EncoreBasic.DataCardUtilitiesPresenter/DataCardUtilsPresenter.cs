@@ -186,9 +186,9 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                                 downloadInteraction.Save();
 
                                 // Update the compliance
-                                ComplianceInfoManagement c = new ComplianceInfoManagement();
+                                ComplianceInfoManagement complianceInfoManagement = new ComplianceInfoManagement();
                                 bool isCustomReportInfoPresent = false;
-                                c.DownloadOptionalProperties(_selectedInitializedMedia, 0, ref isCustomReportInfoPresent);
+                                complianceInfoManagement.DownloadOptionalProperties(_selectedInitializedMedia, 0, ref isCustomReportInfoPresent);
 
                                 // Remove overlaps.
                                 bool retVal = InteractionsFacade.RemoveOverlappingDownloads(patientIdForDownload, downloadInteraction);
@@ -754,9 +754,9 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                 case MediaControllerStatus.Success:
                     {
                         // Refresh - so that the image is uptodate.
-                        MediaController _mediaController = MediaController.Factory();
+                        MediaController mediaController = MediaController.Factory();
                         List<Setting> settings;
-                        _mediaController.ReadSettings(whereToDeliver.MediaID, out settings);
+                        mediaController.ReadSettings(whereToDeliver.MediaID, out settings);
 
                         Application.DoEvents();
 
@@ -874,11 +874,11 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                     }
 
                     // Convert to readable values.
-                    Encoding e = Encoding.ASCII;
+                    Encoding encoding = Encoding.ASCII;
                     string guidString = string.Empty;
                     bool foundGuid = true;
                     if (byteGuidValue != null)
-                        guidString = e.GetString(byteGuidValue, 0, 36); // ASCII char in Bytes: 36 digit's ID
+                        guidString = encoding.GetString(byteGuidValue, 0, 36); // ASCII char in Bytes: 36 digit's ID
 
                     Guid cardPatientGuid = Guid.Empty;
                     try
@@ -909,8 +909,8 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                     {
                         // Otherwise old-fashion way using first and last names in fields.
 
-                        string lastNameString = byteGuidValue == null ? string.Empty : e.GetString(byteGuidValue, 0, 25);
-                        string firstNameString = byteGuidValue == null ? string.Empty : e.GetString(byteGuidValue, 25, 25);
+                        string lastNameString = byteGuidValue == null ? string.Empty : encoding.GetString(byteGuidValue, 0, 25);
+                        string firstNameString = byteGuidValue == null ? string.Empty : encoding.GetString(byteGuidValue, 25, 25);
 
                         nameString = GetFullName(lastNameString.TrimEnd(new char[] { '\0' }), firstNameString.TrimEnd(new char[] { '\0' }));
                     }
@@ -1318,9 +1318,9 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                 case MediaControllerStatus.Success:
                     {
                         // Refresh - so that the image is uptodate.
-                        MediaController _mediaController = MediaController.Factory();
+                        MediaController mediaController = MediaController.Factory();
                         List<Setting> settings;
-                        _mediaController.ReadSettings(whereToDeliver.MediaID, out settings);
+                        mediaController.ReadSettings(whereToDeliver.MediaID, out settings);
 
                         Application.DoEvents();
                         
@@ -1559,11 +1559,11 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                         _dataCardPatientInfo.CardPatientDeviceSerial = _obtedexMedia[0].DeviceSN.ToUpper();
                         _dataCardPatientInfo.CardPatientDeviceModel = _obtedexMedia[0].DeviceModel;
 
-                        string DeviceDescription = string.Empty;
+                        string deviceDescription = string.Empty;
                         if (!string.IsNullOrEmpty(_dataCardPatientInfo.CardPatientDeviceModel))
                         {
-                            DeviceDescription = LookupTables.GetDeviceDescriptionByUnitModel(_dataCardPatientInfo.CardPatientDeviceModel);
-                            _dataCardPatientInfo.CardPatientDeviceDescription = (string.IsNullOrEmpty(DeviceDescription) ? Properties.Resources.Download_UnsupportedDevice + _dataCardPatientInfo.CardPatientDeviceModel : DeviceDescription);
+                            deviceDescription = LookupTables.GetDeviceDescriptionByUnitModel(_dataCardPatientInfo.CardPatientDeviceModel);
+                            _dataCardPatientInfo.CardPatientDeviceDescription = (string.IsNullOrEmpty(deviceDescription) ? Properties.Resources.Download_UnsupportedDevice + _dataCardPatientInfo.CardPatientDeviceModel : deviceDescription);
                         }
 
                         // Check if the media is local.
