@@ -191,8 +191,7 @@ namespace Obtedex.EncoreBasic.DataCardUtilitiesPresenter
                                 complianceInfoManagement.DownloadOptionalProperties(_selectedInitializedMedia, 0, ref isCustomReportInfoPresent);
 
                                 // Remove overlaps.
-                                bool retVal = InteractionsFacade.RemoveOverlappingDownloads(patientIdForDownload, downloadInteraction);
-                                if (retVal)
+                                if (InteractionsFacade.RemoveOverlappingDownloads(patientIdForDownload, downloadInteraction))
                                 {
                                     uploadStatus = DeviceDataUploadStatus.NotUploaded;
                                 }
